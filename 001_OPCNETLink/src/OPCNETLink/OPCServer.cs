@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using OpcRcw.Da;
 
 namespace OPCNETLink
@@ -92,8 +93,8 @@ namespace OPCNETLink
                     returnMsgs[i] = System.Runtime.InteropServices.Marshal.GetExceptionForHR(errors[i]).Message;
                 }
                 // The pointer advances for failed entries too, because the server returns one
-                // result slot per requested item. Casting to int truncates on a 64-bit process.
-                iptr = (IntPtr)(((int)iptr) + resultsize);
+                // result slot per requested item.
+                iptr = IntPtr.Add(iptr, resultsize);
             }
 
             // Both COM-allocated buffers belong to the caller and are freed here.
@@ -154,7 +155,7 @@ namespace OPCNETLink
                 {
                     retValues[i].ReadError = System.Runtime.InteropServices.Marshal.GetExceptionForHR(errors[i]).Message;
                 }
-                iptr = (IntPtr)(((int)iptr) + resultsize);
+                iptr = IntPtr.Add(iptr, resultsize);
             }
 
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pValues);
@@ -244,16 +245,37 @@ namespace OPCNETLink
         public OPCServer(string hostName, string progId)
         {
             // Passing true makes an unknown ProgID or host throw instead of returning null.
-            Type type = Type.GetTypeFromProgID(progId, hostName, true);
+            Type type = IsMono ? FindServerType(t => Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)) is ProgIdAttribute p
+                && p.Value == progId, progId) : Type.GetTypeFromProgID(progId, hostName, true);
             object o = Activator.CreateInstance(type);
             opcServer = (IOPCServer)o;
         }
 
         public OPCServer(string hostName, Guid clsId)
         {
-            Type type = Type.GetTypeFromCLSID(clsId, hostName, true);
+            Type type = IsMono ? FindServerType(t => t.IsDefined(typeof(GuidAttribute), false) && t.GUID == clsId, clsId.ToString("B"))
+                : Type.GetTypeFromCLSID(clsId, hostName, true);
             object o = Activator.CreateInstance(type);
             opcServer = (IOPCServer)o;
+        }
+
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// Mono has no COM activation, so there the server class is looked up among the loaded
+        /// assemblies instead.
+        /// </summary>
+        private static Type FindServerType(Func<Type, bool> match, string name)
+        {
+            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                foreach (Type type in assembly.GetTypes())
+                {
+                    if (type.IsClass && match(type))
+                        return type;
+                }
+            }
+            throw new COMException("No OPC server is registered as " + name);
         }
 
         public OPCGroup AddGroup(string grpName)
