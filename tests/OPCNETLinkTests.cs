@@ -173,6 +173,9 @@ namespace Tests
             item = Item(VarEnum.VT_DATE);
             item.SetVariantValue(DateTime.Now);
             Assert.True(double.IsNaN(item.DoubleValue));
+            item = Item(VarEnum.VT_CY);
+            item.SetVariantValue(12.5m);
+            Assert.Equal(12.5, item.DoubleValue);
             Assert.Throws<InvalidCastException>(() => Item(VarEnum.VT_I4).SetVariantValue((short)1));
         }
 

@@ -135,9 +135,10 @@ namespace OPCNETLink
                 case System.Runtime.InteropServices.VarEnum.VT_R4:
                     return (float)ItemValue;
                 case System.Runtime.InteropServices.VarEnum.VT_R8:
-                case System.Runtime.InteropServices.VarEnum.VT_CY:
                     return (double)ItemValue;
+                case System.Runtime.InteropServices.VarEnum.VT_CY:
                 case System.Runtime.InteropServices.VarEnum.VT_DECIMAL:
+                    // COM interop boxes currency as decimal too.
                     return decimal.ToDouble((decimal)ItemValue);
                 case System.Runtime.InteropServices.VarEnum.VT_BOOL:
                     // true becomes 1 and false becomes 0.
