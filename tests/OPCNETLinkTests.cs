@@ -199,6 +199,45 @@ namespace Tests
             OPCItem[] items = group.ReadValues();
             Assert.Equal(new[] { null, "", null }, Array.ConvertAll(items, item => item.ReadError == null ? null : ""));
             Assert.Equal(4, items[2].DoubleValue);
+
+            // A success code other than S_OK is no error.
+            OPCGroup clamped = new OPCServer("localhost", ProgId).AddGroup("C");
+            clamped.AddItems(new[] { "Plant.Temperature" });
+            clamped.grpObj = new ClampingGroup();
+            Assert.Equal(new string[] { null }, clamped.WriteValue(new[] { "Plant.Temperature" }, new[] { 150.0 }));
+            OPCItem read = clamped.ReadValues()[0];
+            Assert.Equal((null, 100.0), (read.ReadError, read.DoubleValue));
+        }
+
+        /// <summary>
+        /// A server group that answers every item with OPC_S_CLAMP, a success code, as a server does
+        /// for a value it clamped to the item's range; it reads 100.
+        /// </summary>
+        class ClampingGroup : IOPCSyncIO
+        {
+            const int OPC_S_CLAMP = 0x0004000E;
+
+            public void Read(OPCDATASOURCE dwSource, int dwCount, int[] phServer, out IntPtr ppItemValues, out IntPtr ppErrors)
+            {
+                int size = Marshal.SizeOf(typeof(OPCITEMSTATE));
+                ppItemValues = Marshal.AllocCoTaskMem(dwCount * size);
+                for (int i = 0; i < dwCount; i++)
+                {
+                    Marshal.StructureToPtr(new OPCITEMSTATE { wQuality = 0x56, vDataValue = 100.0 }, IntPtr.Add(ppItemValues, i * size), false);
+                }
+                Write(dwCount, phServer, null, out ppErrors);
+            }
+
+            public void Write(int dwCount, int[] phServer, object[] pItemValues, out IntPtr ppErrors)
+            {
+                int[] errors = new int[dwCount];
+                for (int i = 0; i < dwCount; i++)
+                {
+                    errors[i] = OPC_S_CLAMP;
+                }
+                ppErrors = Marshal.AllocCoTaskMem(dwCount * sizeof(int));
+                Marshal.Copy(errors, 0, ppErrors, dwCount);
+            }
         }
     }
 }

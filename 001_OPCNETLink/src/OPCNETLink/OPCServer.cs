@@ -141,9 +141,9 @@ namespace OPCNETLink
 
             for (int i = 0; i < numItems; i++)
             {
-                // Only an exact S_OK counts as a good read here, stricter than AddItems; any other
-                // code leaves the previous value and records the message.
-                if (errors[i] == 0)
+                // As in AddItems, success codes other than S_OK count as good reads too; a failure
+                // leaves the previous value and records the message.
+                if (errors[i] >= 0)
                 {
                     OPCITEMSTATE result = (OPCITEMSTATE)System.Runtime.InteropServices.Marshal.PtrToStructure(iptr,
                         typeof(OPCITEMSTATE));
@@ -217,7 +217,8 @@ namespace OPCNETLink
             {
                 if (returnMessages[i] == null)
                 {
-                    if (errors[counter] != 0)
+                    // Success codes such as a clamped value count as written.
+                    if (errors[counter] < 0)
                         returnMessages[i] = System.Runtime.InteropServices.Marshal.GetExceptionForHR(errors[counter]).Message;
                     counter++;
                 }
