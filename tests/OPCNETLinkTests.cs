@@ -239,5 +239,14 @@ namespace Tests
                 Marshal.Copy(errors, 0, ppErrors, dwCount);
             }
         }
+
+        [Fact]
+        public void RemoveGroupForgetsTheGroup()
+        {
+            OPCServer server = new OPCServer("localhost", ProgId);
+            server.AddGroup("G");
+            server.RemoveGroup("G");
+            Assert.False(server.ContainsGroup("G"));
+        }
     }
 }

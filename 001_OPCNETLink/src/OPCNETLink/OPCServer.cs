@@ -298,9 +298,9 @@ namespace OPCNETLink
 
         public void RemoveGroup(string grpName)
         {
-            // The group stays in the dictionary after removal on the server.
             OPCGroup group = groups[grpName];
             opcServer.RemoveGroup(group.serverId, 1);
+            groups.Remove(grpName);
         }
 
         public void Close()
