@@ -155,6 +155,8 @@ namespace OPCNETLink
                 {
                     retValues[i].ReadError = System.Runtime.InteropServices.Marshal.GetExceptionForHR(errors[i]).Message;
                 }
+                // Clears the value the server allocated, such as a string, before the block is freed.
+                System.Runtime.InteropServices.Marshal.DestroyStructure(iptr, typeof(OPCITEMSTATE));
                 iptr = IntPtr.Add(iptr, resultsize);
             }
 
