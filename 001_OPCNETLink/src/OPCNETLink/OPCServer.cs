@@ -42,8 +42,7 @@ namespace OPCNETLink
 
         /// <summary>
         /// Adds items to the group and returns one message per requested name: null on success, the
-        /// HRESULT message otherwise. A name already present in items makes Dictionary.Add throw
-        /// after the server has accepted it.
+        /// HRESULT message otherwise. A name already present in items takes the new server handle.
         /// </summary>
         public string[] AddItems(string[] itemNames)
         {
@@ -85,7 +84,7 @@ namespace OPCNETLink
                 {
                     OPCITEMRESULT result = (OPCITEMRESULT)System.Runtime.InteropServices.Marshal.PtrToStructure(iptr,
                         typeof(OPCITEMRESULT));
-                    items.Add(itemNames[i], new OPCItem(itemNames[i], result));
+                    items[itemNames[i]] = new OPCItem(itemNames[i], result);
                     returnMsgs[i] = null;
                 }
                 else
