@@ -88,10 +88,11 @@ namespace Tests
         public void WriteStoresValuesInTheItemsTypes()
         {
             var run = Run("AddGroup\tG\nPlant.Temperature\nPlant.Counter\nPlant.Level\nPlant.Running\n.\n"
-                + "Write\tG\nPlant.Temperature\t3.25\nPlant.Counter\t2.5\nPlant.Missing\t1\nPlant.Level\tmany\nPlant.Running\t7\n.\nRead\tG\n");
+                + "Write\tG\nPlant.Temperature\t3.25\nPlant.Counter\t2.5\nPlant.Missing\t1\nPlant.Level\tmany\nPlant.Level\t300\nPlant.Running\t7\n.\nRead\tG\n");
             Assert.EndsWith(".\nPlant.Temperature\twritten\nPlant.Counter\twritten\nPlant.Running\twritten\n.\n"
                 + "Plant.Temperature\tGOOD\t3.25\nPlant.Counter\tGOOD\t2\nPlant.Level\tGOOD\t0\nPlant.Running\tGOOD\t1\n.\n", run.Output);
-            Assert.Equal("Error writing Plant.Missing: Item not found in group\n", run.Error);
+            Assert.Equal("Error writing Plant.Missing: Item not found in group\n"
+                + "Error writing Plant.Level: Value was either too large or too small for an unsigned byte.\n", run.Error);
         }
 
         /// <summary>

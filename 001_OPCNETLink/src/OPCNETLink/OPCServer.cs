@@ -183,11 +183,19 @@ namespace OPCNETLink
                 if (items.ContainsKey(itemNames[i]))
                 {
                     OPCItem item = items[itemNames[i]];
-                    serverIds.Add(item.serverId);
                     // The value is stored on the item first so GetVariantValue converts it to the
-                    // item's canonical type.
+                    // item's canonical type; one out of that type's range is reported, not sent.
                     item.DoubleValue = values[i];
-                    writeValue.Add(item.GetVariantValue());
+                    try
+                    {
+                        writeValue.Add(item.GetVariantValue());
+                    }
+                    catch (OverflowException e)
+                    {
+                        returnMessages[i] = e.Message;
+                        continue;
+                    }
+                    serverIds.Add(item.serverId);
 
                     returnMessages[i] = null;
                 }
@@ -197,7 +205,7 @@ namespace OPCNETLink
                 }
             }
 
-            // With no known items the server call is skipped, since a zero-length write has
+            // With nothing to send the server call is skipped, since a zero-length write has
             // nothing to map back.
             if (serverIds.Count < 1)
                 return returnMessages;
