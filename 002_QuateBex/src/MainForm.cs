@@ -71,8 +71,10 @@ namespace QuateBex
 
                     ManagementBaseObject outParams = obj.InvokeMethod("GetOwner", null, null);
 
-                    string domain = outParams["Domain"].ToString();
-                    string user = outParams["User"].ToString();
+                    // Domain and User are null when the owner can't be had (access denied, or the
+                    // process has ended); Convert.ToString gives "" for them.
+                    string domain = Convert.ToString(outParams["Domain"]);
+                    string user = Convert.ToString(outParams["User"]);
 
                     ProcessInfo pi = new ProcessInfo();
 
@@ -86,7 +88,8 @@ namespace QuateBex
                     // WorkingSetSize is in bytes. For example, 2,097,152 bytes gives 2048 KB.
                     pi.MemoryUsageKB = (ulong)obj["WorkingSetSize"] / 1024;
                     pi.User = domain + "\\" + user;
-                    pi.CommandLine = obj["CommandLine"].ToString();
+                    // Null for another account's process when not elevated.
+                    pi.CommandLine = Convert.ToString(obj["CommandLine"]);
                     string startTimeStr = obj["CreationDate"].ToString();
                     // CreationDate is a WMI datetime string and is converted to a local DateTime
                     // for sorting and display.
