@@ -200,7 +200,7 @@ namespace OPCNETLink
                     return Convert.ToDecimal(value);
                 case System.Runtime.InteropServices.VarEnum.VT_BOOL:
                     // Any non-zero value, including NaN, writes true.
-                    return (value != 0) ? true : false;
+                    return value != 0;
                 case System.Runtime.InteropServices.VarEnum.VT_UI1:
                     return Convert.ToByte(value);
                 case System.Runtime.InteropServices.VarEnum.VT_UI2:

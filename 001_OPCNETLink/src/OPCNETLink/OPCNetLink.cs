@@ -10,7 +10,6 @@ namespace OPCNETLink
     class OPCNetLink
     {
         private OPCServer server;
-        private Dictionary<string, OPCGroup> groups = new Dictionary<string, OPCGroup>();
 
         public OPCNetLink(string host, string progId)
         {

@@ -70,8 +70,6 @@ namespace OPCNETLink
             System.Runtime.InteropServices.Marshal.Copy(pErrors, errors, 0, numitems);
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pErrors);
 
-            OPCITEMRESULT[] results = new OPCITEMRESULT[numitems];
-
             IntPtr iptr = pItemResults;
             int resultsize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(OPCITEMRESULT));
 
@@ -127,8 +125,6 @@ namespace OPCNETLink
             int[] errors = new int[numItems];
             System.Runtime.InteropServices.Marshal.Copy(pErrors, errors, 0, numItems);
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pErrors);
-
-            OPCITEMSTATE[] results = new OPCITEMSTATE[numItems];
 
             IntPtr iptr = pValues;
             int resultsize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(OPCITEMSTATE));
@@ -257,16 +253,14 @@ namespace OPCNETLink
             // Passing true makes an unknown ProgID or host throw instead of returning null.
             Type type = IsMono ? FindServerType(t => Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)) is ProgIdAttribute p
                 && p.Value == progId, progId) : Type.GetTypeFromProgID(progId, hostName, true);
-            object o = Activator.CreateInstance(type);
-            opcServer = (IOPCServer)o;
+            opcServer = (IOPCServer)Activator.CreateInstance(type);
         }
 
         public OPCServer(string hostName, Guid clsId)
         {
             Type type = IsMono ? FindServerType(t => t.IsDefined(typeof(GuidAttribute), false) && t.GUID == clsId, clsId.ToString("B"))
                 : Type.GetTypeFromCLSID(clsId, hostName, true);
-            object o = Activator.CreateInstance(type);
-            opcServer = (IOPCServer)o;
+            opcServer = (IOPCServer)Activator.CreateInstance(type);
         }
 
         private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
