@@ -258,8 +258,8 @@ namespace OPCNETLink
                 // An argument starting with "{" is treated as a CLSID, anything else as a ProgID.
                 if (args[1].StartsWith("{"))
                 {
-                    Guid progId = new Guid(args[1]);
-                    link = new OPCNetLink(args[0], progId);
+                    Guid clsId = new Guid(args[1]);
+                    link = new OPCNetLink(args[0], clsId);
                 }
                 else
                     link = new OPCNetLink(args[0], args[1]);
